@@ -82,6 +82,21 @@ namespace ObvoVik.Exchange.TransportAgent
             Assert.Contains(SMTP, Agentes);
         }
 
+        [Theory]
+        [InlineData("Running")]
+        [InlineData("Stopped")]
+        public void ReiniciaElServicioDeTransporte(string estado)
+        {
+            Preparar("2013");
+            string servicio = Path.Combine(m_Carpeta, "LocalMachine", "system", "currentcontrolset", "services", "msexchangetransport", "values.xml");
+            File.WriteAllText(servicio, File.ReadAllText(servicio).Replace(">Running<", ">" + estado + "<"));
+            int ExitCode;
+            string salida = Desinstalar("/u", out ExitCode);
+
+            Assert.DoesNotContain("Exception", salida);
+            Assert.Contains(">Running<", File.ReadAllText(servicio));
+        }
+
         [Fact]
         public void ErroresTerminanConEXIT_FAILURE()
         {
