@@ -30,6 +30,7 @@ case "$2" in
     2013) snapin e2010 15.0.0.0 ;;
     *) echo "Version de Exchange desconocida: $2" >&2; exit 1 ;;
 esac
+estado=
 [ "$2" = 2003 ] || estado=$(valor Status string Running)
 clave system/currentcontrolset/services/msexchangetransport "$(valor ImagePath string 'C:\Exchange\Bin\MSExchangeTransport.exe')$estado"
 
