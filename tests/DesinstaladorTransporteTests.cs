@@ -117,6 +117,14 @@ namespace ObvoVik.Exchange.TransportAgent
             Assert.Equal(1, ExitCode);
             Assert.Contains("Exchange ROL transporte instalado = False", salida);
             Assert.Contains(ROUTING, Agentes);
+
+            // Rol de transporte sin complemento de Exchange: los comandos fallan
+            Preparar("2013");
+            Directory.Delete(Path.Combine(m_Carpeta, "LocalMachine", "software"), true);
+            salida = Desinstalar("/u", out ExitCode);
+            Assert.Equal(1, ExitCode);
+            Assert.Contains("Exception = The term 'Uninstall-TransportAgent' is not recognized", salida);
+            Assert.Contains(ROUTING, Agentes);
         }
 
         [Fact]
@@ -127,7 +135,7 @@ namespace ObvoVik.Exchange.TransportAgent
             int ExitCode;
             string salida = Desinstalar("/u", out ExitCode);
 
-            Assert.Equal(0, ExitCode);
+            Assert.Equal(1, ExitCode);
             Assert.Contains("Error count: 1" + Environment.NewLine + "Transport agent \"" + SMTP + "\" not found.", salida);
             Assert.DoesNotContain(ROUTING, Agentes);
         }

@@ -327,6 +327,7 @@ namespace ObvoVik.Exchange.TransportAgent
                         {
                             Output("Error count: " + error.Count.ToString());
                             Output(error.Read().ToString());
+                            Resultado = false;
                         }
 
                         PipelineReader<PSObject> outputs = pipeInstall.Output;
@@ -352,6 +353,7 @@ namespace ObvoVik.Exchange.TransportAgent
                     catch (Exception e)
                     {
                         Output("Exception = " + e.Message.ToString());
+                        Resultado = false;
                     }
                     commandInstall = null;
                 }
