@@ -297,11 +297,11 @@ namespace ObvoVik.Exchange.TransportAgent
                 PSSnapInException snapInException = null;
                 if (m_ExchangeVersion == ExchangeVersion.v2007)
                 {
-                    runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out snapInException);
+                    runspaceConfiguration.AddPSSnapIn(POWERSHELL2007, out snapInException);
                 }
                 else if (m_ExchangeVersion >= ExchangeVersion.v2010)
                 {
-                    runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out snapInException);
+                    runspaceConfiguration.AddPSSnapIn(POWERSHELL2010, out snapInException);
                 }
 
                 Runspace runspace = RunspaceFactory.CreateRunspace(runspaceConfiguration);
