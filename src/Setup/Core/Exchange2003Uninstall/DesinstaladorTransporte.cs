@@ -339,10 +339,8 @@ namespace ObvoVik.Exchange.TransportAgent
 
                         foreach (var getPsOutput in psOutput)
                         {
-                            int i = 0;
                             foreach (var item in getPsOutput.Properties)
                             {
-                                i++;
                                 Output(item.Name + " = " + item.Value);
                             }
                         }
