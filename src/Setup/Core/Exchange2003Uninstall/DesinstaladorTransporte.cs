@@ -105,7 +105,7 @@ namespace ObvoVik.Exchange.TransportAgent
             }
             catch (Exception e)
             {
-                Output("Exception = " + e.Message.ToString()); 
+                Output("Exception = " + e.Message); 
             }
 
             Output("Desinstalador Transporte - End" + ExitCode);
@@ -135,7 +135,7 @@ namespace ObvoVik.Exchange.TransportAgent
             }
             catch (Exception e)
             {
-                Output("Exception = " + e.Message.ToString());
+                Output("Exception = " + e.Message);
                 Resultado = false;
             }
             return Resultado;
@@ -175,7 +175,7 @@ namespace ObvoVik.Exchange.TransportAgent
             }
             catch (Exception e)
             {
-                Output("Exception = " + e.Message.ToString());
+                Output("Exception = " + e.Message);
             }
         }
 
@@ -256,7 +256,7 @@ namespace ObvoVik.Exchange.TransportAgent
             }
             catch (Exception e)
             {
-                Output("Exception = " + e.Message.ToString());
+                Output("Exception = " + e.Message);
                 version = ExchangeVersion.unknown;
             }
           
@@ -280,7 +280,7 @@ namespace ObvoVik.Exchange.TransportAgent
             }
             catch (Exception e)
             {
-                Output("Exception = " + e.Message.ToString());
+                Output("Exception = " + e.Message);
                 Resultado = false;
             }
 
@@ -350,7 +350,7 @@ namespace ObvoVik.Exchange.TransportAgent
                     }
                     catch (Exception e)
                     {
-                        Output("Exception = " + e.Message.ToString());
+                        Output("Exception = " + e.Message);
                         Resultado = false;
                     }
                     commandInstall = null;
@@ -361,7 +361,7 @@ namespace ObvoVik.Exchange.TransportAgent
             }
             catch (Exception e)
             {
-                Output("Exception = " + e.Message.ToString());
+                Output("Exception = " + e.Message);
                 Resultado = false;
             }
             return Resultado;
