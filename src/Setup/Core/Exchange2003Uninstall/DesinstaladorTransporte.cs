@@ -121,13 +121,13 @@ namespace ObvoVik.Exchange.TransportAgent
                 Output("Process = " + Process);
                 Output("Parameters = " + Parameters);
 
-                ProcessStartInfo itssProcessStartInfo = new ProcessStartInfo(Process, Parameters);
-                itssProcessStartInfo.RedirectStandardOutput = true;
-                itssProcessStartInfo.UseShellExecute = false;
-                itssProcessStartInfo.CreateNoWindow = true;
+                ProcessStartInfo processStartInfo = new ProcessStartInfo(Process, Parameters);
+                processStartInfo.RedirectStandardOutput = true;
+                processStartInfo.UseShellExecute = false;
+                processStartInfo.CreateNoWindow = true;
 
                 Process p = new Process();
-                p.StartInfo = itssProcessStartInfo;
+                p.StartInfo = processStartInfo;
                 Resultado = p.Start();
 
                 string msg = p.StandardOutput.ReadToEnd();
